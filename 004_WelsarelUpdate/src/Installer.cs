@@ -2,9 +2,6 @@ using System.Diagnostics;
 
 namespace Welsarel.Update;
 
-/// <summary>Place의 결과 — 새로 깔았다(Fresh), 설치된 것이 같거나 새것이라 두었다(Kept), 바꿨다(Replaced).</summary>
-public enum Placement { Fresh, Kept, Replaced }
-
 /// <summary>설치와 제거가 같이 쥐는 것 — 새 exe가 자리를 찾는 일과 바로가기.</summary>
 public static class Installer
 {

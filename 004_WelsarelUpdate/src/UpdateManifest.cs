@@ -34,6 +34,46 @@ namespace Welsarel.Update {
 			return Encoding.UTF8.GetBytes(JsonSerializer.Serialize(new { v = 1, p = Convert.ToBase64String(payload), s = Convert.ToBase64String(signature) }));
 		}
 
+		/// <summary>
+		/// The counterpart of <see cref="Seal"/>: null, with a short reason in <paramref name="why"/>,
+		/// unless the signature verifies and the manifest is for <paramref name="app"/> and well formed.
+		/// </summary>
+		public static UpdateManifest? Open(byte[] envelope, string publicKeyPem, string app, out string? why) {
+			if (envelope.Length > MaxEnvelope) return Fail("size", out why);
+			byte[] payload, signature;
+			try {
+				using var doc = JsonDocument.Parse(envelope);
+				var root = doc.RootElement;
+				if (root.GetProperty("v").GetInt32() != 1) return Fail("envelope", out why);
+				payload = Convert.FromBase64String(root.GetProperty("p").GetString()!);
+				signature = Convert.FromBase64String(root.GetProperty("s").GetString()!);
+			} catch (Exception ex) when (ex is JsonException or KeyNotFoundException or InvalidOperationException or FormatException or ArgumentNullException) {
+				return Fail("envelope", out why);
+			}
+			try {
+				using var key = ECDsa.Create();
+				key.ImportFromPem(publicKeyPem);
+				if (!key.VerifyData(payload, signature, HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence)) return Fail("signature", out why);
+			} catch (CryptographicException) {
+				// A platform whose crypto can't check ECDSA P-256 verifies nothing.
+				return Fail("signature", out why);
+			}
+			UpdateManifest? m;
+			try {
+				m = JsonSerializer.Deserialize<UpdateManifest>(payload, new JsonSerializerOptions(JsonSerializerDefaults.Web));
+			} catch (JsonException) {
+				return Fail("manifest", out why);
+			}
+			if (m is null) return Fail("manifest", out why);
+			if (m.App != app) return Fail("app", out why);
+			if (m.File is null || !FileName.IsMatch(m.File)) return Fail("file", out why);
+			if (m.Size <= 0 || m.Size > MaxSize) return Fail("size", out why);
+			if (m.Sha256 is null || !Hex64.IsMatch(m.Sha256)) return Fail("sha256", out why);
+			if (!System.Version.TryParse(m.Version, out _)) return Fail("version", out why);
+			why = null;
+			return m with { Notes = m.Notes ?? [] };
+		}
+
 		private static UpdateManifest? Fail(string why, out string? error) {
 			error = why;
 			return null;

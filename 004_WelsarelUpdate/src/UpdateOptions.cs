@@ -38,7 +38,7 @@ namespace Welsarel.Update {
 		public int NotModified { get; private set; }
 		string? _etag; byte[]? _lastEnvelope;
 
-		public async Task<(UpdateManifest M, byte[] Envelope)?> CheckAsync(CancellationToken ct = default) {
+		public async Task<(UpdateManifest Manifest, byte[] Envelope)?> CheckAsync(CancellationToken ct = default) {
 			try {
 				using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
 				// The manifest check gets its own 10 second limit, separate from the 10 minute
