@@ -26,7 +26,14 @@ public sealed record JournalEntry
     public long? Mtime { get; init; }
     public string? Code { get; init; }
     public string? Folder { get; init; }
+
+    /// <summary>What a <c>result</c> record says became of its file; null for every other record.</summary>
+    [JsonIgnore]
+    public JournalStatus? Status => Op != "result" ? null
+        : Code is nameof(MoveCode.Moved) or nameof(MoveCode.MovedRenamed) ? JournalStatus.Moved : JournalStatus.NotMoved;
 }
+
+public enum JournalStatus { Moved, NotMoved }
 
 public sealed record JournalMove(
     string Original, string Moved, string Folder, string? Restored)

@@ -51,10 +51,10 @@ public static class Undoer
         {
             var plan = Last(entries, "result");
             var undoneYet = Last(entries, "undo");
-            var ran = entries.Where(e => e.Op == "planned").Select(e => e.I!.Value).ToHashSet();
+            var ran = entries.Where(e => e.Op == "undo-plan").Select(e => e.I!.Value).ToHashSet();
 
             // Files are undone in reverse plan order, so the latest move is reversed first.
-            foreach (var f in entries.Where(e => e.Op == "file-plan").OrderByDescending(e => e.I))
+            foreach (var f in entries.Where(e => e.Op == "plan").OrderByDescending(e => e.I))
             {
                 int i = f.I!.Value;
                 // Only the last undo record for a file counts; a final code there means the file

@@ -33,8 +33,8 @@ public static class MupPlanner
             disabled.Add(rule.Line);
             warnings.Add(new RuleWarning(rule.Line, c switch
             {
-                FolderCheck.SameFileName => RuleWarningCode.FileWithSameName,
-                FolderCheck.Link => RuleWarningCode.FolderIsLink,
+                FolderCheck.FileExists => RuleWarningCode.FileWithSameName,
+                FolderCheck.IsLink => RuleWarningCode.FolderIsLink,
                 _ => RuleWarningCode.BadFolderName,
             }, rule.Folder, null, null));
         }
