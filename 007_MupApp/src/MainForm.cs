@@ -78,6 +78,47 @@ public sealed class MainForm : WebWindow, IMupActions
     DateTime _lastCheck;
     bool _checking;
 
+    public MainForm(MupSettings settings, bool repaired, string? open, SingleInstance? instance, bool updated, bool tray)
+        : base(typeof(MainForm).Assembly, Path.Combine(MupIdentity.Current.LocalFolder, "webview"), Paper, PaperDark,
+            settings.Window is [var x, var y, var width, var height] ? new Rectangle(x, y, width, height) : null,
+            Dev, TitleBarHeight, ThemeOf(settings.Theme))
+    {
+        _settings = settings;
+        _openAtStart = open;
+        _instance = instance;
+        _updated = updated;
+        _startInTray = tray;
+        _watches = new(StringComparer.OrdinalIgnoreCase);
+        _rulesBack = [];
+        _rulesForward = [];
+        _displays = CurrentDisplays();
+        // Display events come in bursts; the work waits until they have been quiet this long.
+        _displayTimer = new() { Interval = 2000 };
+        _layoutTimer = new() { Interval = (int)TimeSpan.FromMinutes(10).TotalMilliseconds };
+        _updater = new(MupInstall.Updater);
+        (_rules, var origin) = RulesStore.LoadOrCreate(T.Name);
+        if (RulesStore.WithExample(_rules, _settings.ExcludeExampleOffered, T.Name) is { } example) RulesStore.Save(_rules = example);
+        if (!_settings.ExcludeExampleOffered)
+        {
+            _settings.ExcludeExampleOffered = true;
+            _settings.Save();
+        }
+        if (repaired) _notice = T["notice.settings"];
+        if (origin == RulesStore.Origin.Broken) _notice = T["notice.rules"];
+        _commands = MupUi.Register(this);
+        Text = WindowTitle();
+        Load += FitMinimumSize;
+        DpiChanged += FitMinimumSizeOnDpi;
+        Activated += RefreshOnActivated;
+        Shown += HideIfStartingInTray;
+        FormClosing += OnWindowClosing;
+        FormClosed += OnWindowClosed;
+        WatchDisplays();
+        SetUpTray();
+        Listen();
+        SyncWatches();
+    }
+
     // ------------------------------------------------------------------
     // 자동 정리.
     //
@@ -547,7 +588,7 @@ public sealed class MainForm : WebWindow, IMupActions
                 }
                 else if (MonitorAt(Int(m, "index")) is { } display)
                 {
-                    _settings.ScreenMode = ScreenMode.Single;
+                    _settings.ScreenMode = ScreenMode.Selected;
                     _settings.Monitor = [display.Bounds.X, display.Bounds.Y, display.Bounds.Width, display.Bounds.Height];
                 }
                 SaveSettings();
@@ -1232,7 +1273,7 @@ public sealed class MainForm : WebWindow, IMupActions
     Display? FolderMonitor() => DisplayOf(_settings.FolderMonitor);
 
     Tidy.FolderSpot? FolderSpotNow()
-        => FolderMonitor() is { } display ? new Tidy.FolderSpot(_settings.FolderPlace, display.WorkArea, _settings.Area) : null;
+        => FolderMonitor() is { } display ? new Tidy.FolderSpot(_settings.FolderPlace ?? FolderPlace.Middle, display.WorkArea, _settings.Area) : null;
 
     object? PreviewView()
     {
@@ -1610,7 +1651,7 @@ public sealed class MainForm : WebWindow, IMupActions
                 && header?.Meta?["source"]?.GetValue<string>() is { } source && Tidy.IsDesktop(source))
                 iconError = await Tidy.RestoreAsync(icons, restored.Select(o => o.RestoredPath).ToList());
             List<UndoOutcome> failed = result.Outcomes
-                .Where(o => !(o.Code is UndoCode.Restored or UndoCode.RestoredRenamed or UndoCode.AlreadyThere)).ToList();
+                .Where(o => !(o.Code is UndoCode.Restored or UndoCode.RestoredRenamed or UndoCode.AlreadyRestored or UndoCode.AlreadyRestoredRenamed)).ToList();
             var lines = new List<string>();
             lines.AddRange(failed.Take(3).Select(o => Path.GetFileName(o.OriginalPath) + " — " + T[$"undo.{o.Code}"]));
             if (failed.Count > 3) lines.Add(T.Format("main.more", failed.Count - 3));
@@ -1818,7 +1859,7 @@ public sealed class MainForm : WebWindow, IMupActions
                 // earlier update usable.
                 if (c is { } found && (have is null || found.Manifest.Parsed > have.Manifest.Parsed))
                 {
-                    var next = await u.DownloadAsync(found.Manifest, found.Bytes);
+                    var next = await u.DownloadAsync(found.Manifest, found.Envelope);
                     return (next ?? have, ok);
                 }
                 return (have, ok);

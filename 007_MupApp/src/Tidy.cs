@@ -96,7 +96,7 @@ internal static class Tidy
         public Box Area(Pt spacing, Pt offset) =>
             Place == FolderPlace.Custom && Custom is { } c
                 ? c
-                : IconLayout.PlaceArea(WorkArea, Place == FolderPlace.Custom ? FolderPlace.Center : Place, spacing, offset);
+                : IconLayout.PlaceArea(WorkArea, Place == FolderPlace.Custom ? FolderPlace.Middle : Place, spacing, offset);
     }
 
     /* reads the desktop and ARRANGES it — the icons glide into place.
