@@ -38,8 +38,11 @@ internal static class MupInstall
 	private static readonly Uri Server = new("https://examplesoft.example/mup/");
 
 	/// <summary>루프백이 아닌 값은 조용히 무시.</summary>
-	public static Uri Base => Environment.GetEnvironmentVariable("MUP_UPDATE_BASE") is { Length: > 0 } custom
-		&& Uri.TryCreate(custom, UriKind.Absolute, out var ok) && ok.IsLoopback ? ok : Server;
+	public static Uri Base => Loopback("MUP_UPDATE_BASE") ?? Server;
+
+	/// <summary>환경 변수가 루프백 주소면 그 주소, 아니면 null.</summary>
+	public static Uri? Loopback(string variable) => Environment.GetEnvironmentVariable(variable) is { Length: > 0 } custom
+		&& Uri.TryCreate(custom, UriKind.Absolute, out var ok) && ok.IsLoopback ? ok : null;
 
 	/// <summary>
 	/// Built fresh on each read so shortcut texts follow the language chosen by MupUi.Use.

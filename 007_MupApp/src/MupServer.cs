@@ -18,6 +18,8 @@ internal static class MupServer
 		Instance = new Lazy<AppServer>(() => AppServer.For(
 			MupInstall.InstanceName,
 			Version,
-			DeviceInfo.Current(MupInstall.InstanceName, MupIdentity.Current.LocalFolder)));
+			DeviceInfo.Current(MupInstall.InstanceName, MupIdentity.Current.LocalFolder),
+			// MUP_API_BASE points it at a loopback server; otherwise the fixed address.
+			MupInstall.Loopback("MUP_API_BASE")));
 	}
 }

@@ -5,6 +5,8 @@
 // window.chrome.webview (postMessage and the "message" event), POST /__webview/message carries the page's
 // messages back as WebMessageReceived on the UI thread, and /__webview/events streams PostWebMessageAsJson.
 // The port comes from WEBVIEW2_STUB_PORT (0 picks a free one), 8750 otherwise; the control shows the address.
+// When another copy of the program holds the port (an update's hand-over), it takes a free one and the
+// other copy's pages move to it.
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -111,6 +113,7 @@ namespace Microsoft.Web.WebView2.Core
               const events = new EventSource('/__webview/events');
               events.onopen = () => { open = true; queue.splice(0).forEach(send); };
               events.onmessage = e => { const ev = { data: JSON.parse(e.data) }; listeners.slice().forEach(f => f(ev)); };
+              events.addEventListener('moved', e => location.port = e.data);
               window.chrome = window.chrome || {};
               window.chrome.webview = {
                 postMessage: m => open ? send(m) : queue.push(m),
@@ -121,7 +124,7 @@ namespace Microsoft.Web.WebView2.Core
             """;
 
         readonly Control _ui;
-        readonly TcpListener _listener;
+        TcpListener _listener;
         readonly List<Stream> _events = [];
 
         internal CoreWebView2(Control ui)
@@ -129,8 +132,18 @@ namespace Microsoft.Web.WebView2.Core
             _ui = ui;
             int port = int.TryParse(Environment.GetEnvironmentVariable("WEBVIEW2_STUB_PORT"), out int p) ? p : 8750;
             _listener = new TcpListener(IPAddress.Loopback, port);
-            _listener.Start();
+            try { _listener.Start(); }
+            catch (SocketException)
+            {
+                // Another copy of the program holds the port (an update hands over to the new exe while
+                // the old one waits): serve on a free port, and have the old one's pages follow.
+                _listener = new TcpListener(IPAddress.Loopback, 0);
+                _listener.Start();
+                int free = ((IPEndPoint)_listener.LocalEndpoint).Port;
+                _ = new HttpClient().PostAsync($"http://127.0.0.1:{port}/__webview/moved", new StringContent(free.ToString()));
+            }
             Port = ((IPEndPoint)_listener.LocalEndpoint).Port;
+            Console.Error.WriteLine($"WebView2 stand-in: the page is served at http://127.0.0.1:{Port}/");
             _ = Task.Run(AcceptAsync);
             ui.Disposed += (_, _) => _listener.Stop();
         }
@@ -149,9 +162,11 @@ namespace Microsoft.Web.WebView2.Core
         /// <summary>The browser asks for every path; the filter only says which requests the handler serves.</summary>
         public void AddWebResourceRequestedFilter(string uri, CoreWebView2WebResourceContext context) { }
 
-        public void PostWebMessageAsJson(string json)
+        public void PostWebMessageAsJson(string json) => Send("data: " + json + "\n\n");
+
+        void Send(string text)
         {
-            byte[] line = Encoding.UTF8.GetBytes("data: " + json + "\n\n");
+            byte[] line = Encoding.UTF8.GetBytes(text);
             lock (_events)
                 foreach (Stream s in _events.ToList())
                     try { s.Write(line); s.Flush(); }
@@ -181,7 +196,12 @@ namespace Microsoft.Web.WebView2.Core
                     lock (_events) _events.Add(stream);
                     return;
                 }
-                if (method == "POST" && path == "/__webview/message")
+                if (method == "POST" && path == "/__webview/moved")
+                {
+                    Send("event: moved\ndata: " + Encoding.UTF8.GetString(body) + "\n\n");
+                    Respond(stream, 204, "No Content", "", null);
+                }
+                else if (method == "POST" && path == "/__webview/message")
                 {
                     string json = Encoding.UTF8.GetString(body);
                     _ui.BeginInvoke(() => WebMessageReceived?.Invoke(this, new CoreWebView2WebMessageReceivedEventArgs(json)));

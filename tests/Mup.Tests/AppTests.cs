@@ -15,6 +15,11 @@ namespace Mup.Tests;
 /// </summary>
 public sealed class Window : IAsyncDisposable
 {
+    /// <summary>What the app API the window says hello to answers (MUP_API_BASE points the window at it).</summary>
+    public static string ApiState = "ok";
+
+    public static readonly Loopback Api = new((_, path, _) => path.EndsWith("/hello") ? Loopback.Text(200, $"{{\"state\":\"{ApiState}\"}}") : Loopback.Text(200, "{}"));
+
     readonly HttpClient _http = new() { Timeout = Timeout.InfiniteTimeSpan };
     readonly Channel<JsonElement> _posted = Channel.CreateUnbounded<JsonElement>();
     readonly CancellationTokenSource _stop = new();
@@ -29,6 +34,7 @@ public sealed class Window : IAsyncDisposable
         foreach (string folder in new[] { MupIdentity.Current.RoamingFolder, MupIdentity.Current.LocalFolder })
             if (Directory.Exists(folder)) Directory.Delete(folder, true);
         Environment.SetEnvironmentVariable("WEBVIEW2_STUB_PORT", "0");
+        Environment.SetEnvironmentVariable("MUP_API_BASE", new Uri(Api.Base, "api/").ToString());
         var window = new Window();
         var shown = new TaskCompletionSource<string>();
         window._ui = new Thread(() =>
@@ -83,10 +89,14 @@ public sealed class Window : IAsyncDisposable
         }
     }
 
+    /// <summary>Whether the window has closed by itself.</summary>
+    public Task<bool> EndedAsync() => Task.Run(() => _ui.Join(TimeSpan.FromSeconds(30)));
+
     public async ValueTask DisposeAsync()
     {
         _stop.Cancel();
-        _form.BeginInvoke(_form.Quit);
+        try { _form.BeginInvoke(_form.Quit); }
+        catch (InvalidOperationException) { } // closed already
         await Task.Run(() => _ui.Join(TimeSpan.FromSeconds(30)));
         _http.Dispose();
     }

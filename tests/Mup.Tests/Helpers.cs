@@ -1,5 +1,7 @@
+using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.InteropServices;
 using System.Text;
 using Xunit;
 
@@ -111,4 +113,36 @@ public sealed class Loopback : IDisposable
     }
 
     public void Dispose() => _listener.Stop();
+}
+
+/// <summary>Message boxes of the program under test, pressed as a user presses them.</summary>
+public static class Dialogs
+{
+    [DllImport("user32.dll", CharSet = CharSet.Unicode)] static extern nint FindWindow(string? className, string? title);
+    [DllImport("user32.dll")] static extern bool PostMessage(nint window, int message, nint w, nint l);
+
+    /// <summary>Waits for a message box with this caption and presses its first button; false when none came.</summary>
+    public static async Task<bool> PressAsync(string caption, int button = 1 /*IDOK*/, int seconds = 60)
+    {
+        for (var until = DateTime.UtcNow.AddSeconds(seconds); DateTime.UtcNow < until; await Task.Delay(200))
+            if (FindWindow("#32770", caption) is var box and not 0)
+            {
+                PostMessage(box, 0x0111 /*WM_COMMAND*/, button, 0);
+                return true;
+            }
+        return false;
+    }
+}
+
+/// <summary>mup.exe as users get it (tests/run publishes it beside the tests), started with arguments.</summary>
+public static class MupExe
+{
+    public static string Exe => Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "mup", "mup.exe"));
+
+    public static Process Start(string arguments, Uri? api = null)
+    {
+        var start = new ProcessStartInfo(Exe, arguments) { UseShellExecute = false };
+        if (api is not null) start.Environment["MUP_API_BASE"] = api.ToString();
+        return Process.Start(start)!;
+    }
 }
