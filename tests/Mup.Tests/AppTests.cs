@@ -89,6 +89,13 @@ public sealed class Window : IAsyncDisposable
         }
     }
 
+    /// <summary>Whether the window is hidden, once it has had a moment to hide or show.</summary>
+    public async Task<bool> HiddenAsync()
+    {
+        await Task.Delay(1000);
+        return !(bool)_form.Invoke(() => _form.Visible);
+    }
+
     /// <summary>Whether the window has closed by itself.</summary>
     public Task<bool> EndedAsync() => Task.Run(() => _ui.Join(TimeSpan.FromSeconds(30)));
 
@@ -272,5 +279,19 @@ public class AppTests
         var kept = MupSettings.Load().v;
         Assert.Equal(("ko", DateFolders.Year, AutoTiming.FivePm), (kept.Language, kept.DateFolders, kept.AutoTiming));
         Assert.Equal([Downloads], kept.AutoPlaces);
+    }
+
+    [Fact]
+    public async Task WithTheTrayOnClosingTheWindowHidesItWithAHintOnce()
+    {
+        await using var window = await Window.OpenAsync();
+        await window.ReadyAsync();
+        await window.SendAsync(new { cmd = "settings.tray", value = "on" });
+        await window.NextAsync("settings", s => s.GetProperty("tray").GetBoolean());
+        await window.SendAsync(new { cmd = "run", id = "exit" });
+        Assert.True(await window.HiddenAsync());
+        Assert.True(MupSettings.Load().v.TrayHintShown);
+        await window.SendAsync(new { cmd = "run", id = "show" });
+        Assert.False(await window.HiddenAsync());
     }
 }

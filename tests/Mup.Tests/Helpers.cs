@@ -120,6 +120,7 @@ public static class Dialogs
 {
     [DllImport("user32.dll", CharSet = CharSet.Unicode)] static extern nint FindWindow(string? className, string? title);
     [DllImport("user32.dll")] static extern bool PostMessage(nint window, int message, nint w, nint l);
+    [DllImport("user32.dll", CharSet = CharSet.Unicode)] static extern nint FindWindowEx(nint parent, nint after, string? className, string? title);
 
     /// <summary>Waits for a message box with this caption and presses its first button; false when none came.</summary>
     public static async Task<bool> PressAsync(string caption, int button = 1 /*IDOK*/, int seconds = 60)
@@ -128,6 +129,18 @@ public static class Dialogs
             if (FindWindow("#32770", caption) is var box and not 0)
             {
                 PostMessage(box, 0x0111 /*WM_COMMAND*/, button, 0);
+                return true;
+            }
+        return false;
+    }
+
+    /// <summary>Waits for a dialog with this caption and clicks its button with this text (Wine's task dialog has real buttons).</summary>
+    public static async Task<bool> ClickAsync(string caption, string button, int seconds = 60)
+    {
+        for (var until = DateTime.UtcNow.AddSeconds(seconds); DateTime.UtcNow < until; await Task.Delay(200))
+            if (FindWindow(null, caption) is var dialog and not 0 && FindWindowEx(dialog, 0, "Button", button) is var b and not 0)
+            {
+                PostMessage(b, 0x00F5 /*BM_CLICK*/, 0, 0);
                 return true;
             }
         return false;

@@ -1,0 +1,82 @@
+using System.Diagnostics;
+using Mup.App;
+using Mup.Core;
+using Welsarel.Update;
+using Xunit;
+
+namespace Mup.Tests;
+
+/// <summary>mup.exe's own start paths, run as a user runs them: install, one instance, register, uninstall.</summary>
+public class InstallRunTests
+{
+    static InstallOptions Installed => new("mup", MupUi.Language("en")["shortcut.name"], "");
+
+    static string DesktopShortcut => Path.Combine(Installed.Desktop, Installed.ShortcutName + ".lnk");
+
+    static int Running() => Process.GetProcessesByName("mup").Count(p => !p.HasExited);
+
+    static async Task<bool> UntilAsync(Func<bool> done, int seconds = 60)
+    {
+        for (var until = DateTime.UtcNow.AddSeconds(seconds); DateTime.UtcNow < until; await Task.Delay(250))
+            if (done()) return true;
+        return false;
+    }
+
+    /// <summary>Starts mup.exe from the build folder, which installs it and starts the installed copy.</summary>
+    static async Task InstallAsync()
+    {
+        using var first = MupExe.Start("");
+        Assert.True(first.WaitForExit(60_000));
+        Assert.True(await UntilAsync(() => Running() == 1 && AppRegistry.Read(Installed) is not null));
+    }
+
+    [Fact]
+    public async Task AStartFromElsewhereInstallsRegistersAndKeepsOneInstance()
+    {
+        try
+        {
+            await InstallAsync();
+            Assert.Equal(Installer.VersionOf(MupExe.Exe), Installer.VersionOf(Installed.ExePath));
+            Assert.Equal(Installed.ExePath, ShellLink.TargetOf(DesktopShortcut), ignoreCase: true);
+            Assert.Equal($"\"{Installed.ExePath}\" --uninstall", AppRegistry.Read(Installed)!["UninstallString"]);
+
+            // A second start, by hand or at logon, leaves the first one running alone.
+            using (var again = MupExe.Start("")) Assert.True(again.WaitForExit(60_000));
+            using (var tray = Process.Start(Installed.ExePath, "--tray")) Assert.True(tray.WaitForExit(60_000));
+            Assert.Equal(1, Running());
+
+            AppRegistry.Unregister(Installed);
+            using (var register = Process.Start(Installed.ExePath, "--register")) Assert.True(register.WaitForExit(60_000));
+            Assert.NotNull(AppRegistry.Read(Installed));
+        }
+        finally
+        {
+            SingleInstance.RequestQuit("mup", TimeSpan.FromSeconds(20));
+        }
+        Assert.True(await UntilAsync(() => Running() == 0));
+    }
+
+    [Fact]
+    public async Task UninstallAsksThenRemovesTheProgramItsEntriesAndWithAllItsData()
+    {
+        await InstallAsync();
+        using (var cancelled = Process.Start(Installed.ExePath, "--uninstall"))
+        {
+            Assert.True(await Dialogs.ClickAsync("mup", "Cancel"));
+            Assert.True(cancelled.WaitForExit(60_000));
+        }
+        Assert.True(File.Exists(Installed.ExePath) && File.Exists(DesktopShortcut) && Running() == 1);
+
+        using (var all = Process.Start(Installed.ExePath, "--uninstall"))
+        {
+            Assert.True(await Dialogs.ClickAsync("mup", MupUi.Language("en")["uninstall.all"]));
+            Assert.True(all.WaitForExit(60_000));
+        }
+        // The running copy was asked to quit; the files go once the program has exited.
+        Assert.Equal(0, Running());
+        Assert.False(File.Exists(DesktopShortcut));
+        Assert.Null(AppRegistry.Read(Installed));
+        Assert.Null(StartupEntry.Read("mup"));
+        Assert.True(await UntilAsync(() => !Directory.Exists(Installed.Folder) && !Directory.Exists(MupIdentity.Current.RoamingFolder), 60));
+    }
+}
