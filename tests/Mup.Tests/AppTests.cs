@@ -28,11 +28,21 @@ public sealed class Window : IAsyncDisposable
 
     public Uri Address { get; private set; } = null!;
 
-    /// <summary>The window of a first start: no settings, rules or history yet.</summary>
-    public static async Task<Window> OpenAsync()
+    /// <summary>
+    /// The window of a first start: no settings, rules or history yet, but for what <paramref name="preset"/>
+    /// sets; or, with <paramref name="again"/>, the next start of the same user.
+    /// </summary>
+    public static async Task<Window> OpenAsync(Action<MupSettings>? preset = null, bool again = false)
     {
-        foreach (string folder in new[] { MupIdentity.Current.RoamingFolder, MupIdentity.Current.LocalFolder })
-            if (Directory.Exists(folder)) Directory.Delete(folder, true);
+        if (!again)
+            foreach (string folder in new[] { MupIdentity.Current.RoamingFolder, MupIdentity.Current.LocalFolder })
+                if (Directory.Exists(folder)) Directory.Delete(folder, true);
+        if (preset is not null)
+        {
+            var settings = new MupSettings();
+            preset(settings);
+            settings.Save();
+        }
         Environment.SetEnvironmentVariable("WEBVIEW2_STUB_PORT", "0");
         Environment.SetEnvironmentVariable("MUP_API_BASE", new Uri(Api.Base, "api/").ToString());
         var window = new Window();
