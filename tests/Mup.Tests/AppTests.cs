@@ -34,6 +34,8 @@ public sealed class Window : IAsyncDisposable
     /// </summary>
     public static async Task<Window> OpenAsync(Action<MupSettings>? preset = null, bool again = false)
     {
+        // mup.exe itself, from the tests that run it, would share this user's folders.
+        Welsarel.Update.SingleInstance.RequestQuit("mup", TimeSpan.FromSeconds(20));
         if (!again)
             foreach (string folder in new[] { MupIdentity.Current.RoamingFolder, MupIdentity.Current.LocalFolder })
                 if (Directory.Exists(folder)) Directory.Delete(folder, true);

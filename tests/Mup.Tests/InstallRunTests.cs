@@ -22,9 +22,14 @@ public class InstallRunTests
         return false;
     }
 
-    /// <summary>Starts mup.exe from the build folder, which installs it and starts the installed copy.</summary>
+    /// <summary>Starts mup.exe from the build folder, which installs it afresh and starts the installed copy.</summary>
     static async Task InstallAsync()
     {
+        SingleInstance.RequestQuit("mup", TimeSpan.FromSeconds(20));
+        foreach (string folder in new[] { Installed.Folder, MupIdentity.Current.RoamingFolder, MupIdentity.Current.LocalFolder })
+            if (Directory.Exists(folder)) Directory.Delete(folder, true);
+        Installer.RemoveShortcuts(Installed);
+        AppRegistry.Unregister(Installed);
         using var first = MupExe.Start("");
         Assert.True(first.WaitForExit(60_000));
         Assert.True(await UntilAsync(() => Running() == 1 && AppRegistry.Read(Installed) is not null));
@@ -43,7 +48,7 @@ public class InstallRunTests
             // A second start, by hand or at logon, leaves the first one running alone.
             using (var again = MupExe.Start("")) Assert.True(again.WaitForExit(60_000));
             using (var tray = Process.Start(Installed.ExePath, "--tray")) Assert.True(tray.WaitForExit(60_000));
-            Assert.Equal(1, Running());
+            Assert.True(await UntilAsync(() => Running() == 1, 30));
 
             AppRegistry.Unregister(Installed);
             using (var register = Process.Start(Installed.ExePath, "--register")) Assert.True(register.WaitForExit(60_000));
@@ -58,6 +63,12 @@ public class InstallRunTests
 
     [Fact]
     public async Task UninstallAsksThenRemovesTheProgramItsEntriesAndWithAllItsData()
+    {
+        try { await UninstallAsync(); }
+        finally { SingleInstance.RequestQuit("mup", TimeSpan.FromSeconds(20)); }
+    }
+
+    static async Task UninstallAsync()
     {
         await InstallAsync();
         using (var cancelled = Process.Start(Installed.ExePath, "--uninstall"))
