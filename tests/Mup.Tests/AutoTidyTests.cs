@@ -8,13 +8,6 @@ public class AutoTidyTests
 {
     static string Downloads => Welsarel.Windows.KnownFolders.Downloads!;
 
-    static async Task<bool> UntilAsync(Func<bool> done, int seconds)
-    {
-        for (var until = DateTime.UtcNow.AddSeconds(seconds); DateTime.UtcNow < until; await Task.Delay(500))
-            if (done()) return true;
-        return false;
-    }
-
     static string Put(string name, DateTime? at = null)
     {
         string path = Path.Combine(Downloads, name);
@@ -47,10 +40,10 @@ public class AutoTidyTests
                 string fresh = Put("new.pdf"), kept = Put("memo 1.txt"), busy = Put("busy.pdf");
                 using (new FileStream(busy, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
                 {
-                    Assert.True(await UntilAsync(() => File.Exists(moved), 90));
+                    Assert.True(await Until.TrueAsync(() => File.Exists(moved), 90));
                     Assert.True(File.Exists(busy) && File.Exists(kept));
                 }
-                Assert.True(await UntilAsync(() => !File.Exists(busy), 90));
+                Assert.True(await Until.TrueAsync(() => !File.Exists(busy), 90));
                 Assert.True(File.Exists(kept));
 
                 // Put back by hand, it stays.
@@ -88,7 +81,7 @@ public class AutoTidyTests
             var run = history.GetProperty("runs").EnumerateArray().Single();
             Assert.True(run.GetProperty("auto").GetBoolean());
             await window.SendAsync(new { cmd = "history.undo", id = run.GetProperty("id").GetString() });
-            Assert.True(await UntilAsync(() => File.Exists(arrived), 30));
+            Assert.True(await Until.TrueAsync(() => File.Exists(arrived), 30));
             // What an undo brought back is not taken again.
             await Task.Delay(12_000);
             Assert.True(File.Exists(arrived));

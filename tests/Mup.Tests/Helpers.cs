@@ -9,6 +9,17 @@ using Xunit;
 
 namespace Mup.Tests;
 
+public static class Until
+{
+    /// <summary>Waits until <paramref name="done"/> holds, for at most that many seconds; whether it did.</summary>
+    public static async Task<bool> TrueAsync(Func<bool> done, int seconds)
+    {
+        for (var until = DateTime.UtcNow.AddSeconds(seconds); DateTime.UtcNow < until; await Task.Delay(250))
+            if (done()) return true;
+        return done();
+    }
+}
+
 /// <summary>A folder of the test's own, gone afterwards.</summary>
 public sealed class TempDir : IDisposable
 {

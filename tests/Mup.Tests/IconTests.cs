@@ -64,7 +64,7 @@ public class IconTests
 
             await window.SendAsync(new { cmd = "run", id = "undo" });
             await window.NextAsync("main", m => m.GetProperty("primary").GetProperty("run").GetString() == "sort" && m.GetProperty("tone").GetString() == "ready");
-            Assert.True(await UntilAsync(() => Icons() is var now && before.All(b => now.TryGetValue(b.Key, out var p) && p == b.Value), 30));
+            Assert.True(await Until.TrueAsync(() => Icons() is var now && before.All(b => now.TryGetValue(b.Key, out var p) && p == b.Value), 30));
         }
         finally { Clean(); }
     }
@@ -99,12 +99,5 @@ public class IconTests
             Assert.All(new[] { "Documents", "Pictures" }, f => Assert.True(top.Contains(now[Path.Combine(Desktop, f)]), f));
         }
         finally { Clean(); }
-    }
-
-    static async Task<bool> UntilAsync(Func<bool> done, int seconds)
-    {
-        for (var until = DateTime.UtcNow.AddSeconds(seconds); DateTime.UtcNow < until; await Task.Delay(500))
-            if (done()) return true;
-        return false;
     }
 }

@@ -15,13 +15,6 @@ public class InstallRunTests
 
     static int Running() => Process.GetProcessesByName("mup").Count(p => !p.HasExited);
 
-    static async Task<bool> UntilAsync(Func<bool> done, int seconds = 60)
-    {
-        for (var until = DateTime.UtcNow.AddSeconds(seconds); DateTime.UtcNow < until; await Task.Delay(250))
-            if (done()) return true;
-        return false;
-    }
-
     /// <summary>Starts mup.exe from the build folder, which installs it afresh and starts the installed copy.</summary>
     static async Task InstallAsync()
     {
@@ -32,7 +25,7 @@ public class InstallRunTests
         AppRegistry.Unregister(Installed);
         using var first = MupExe.Start("");
         Assert.True(first.WaitForExit(60_000));
-        Assert.True(await UntilAsync(() => Running() == 1 && AppRegistry.Read(Installed) is not null));
+        Assert.True(await Until.TrueAsync(() => Running() == 1 && AppRegistry.Read(Installed) is not null, 60));
     }
 
     [Fact]
@@ -48,7 +41,7 @@ public class InstallRunTests
             // A second start, by hand or at logon, leaves the first one running alone.
             using (var again = MupExe.Start("")) Assert.True(again.WaitForExit(60_000));
             using (var tray = Process.Start(Installed.ExePath, "--tray")) Assert.True(tray.WaitForExit(60_000));
-            Assert.True(await UntilAsync(() => Running() == 1, 30));
+            Assert.True(await Until.TrueAsync(() => Running() == 1, 30));
 
             AppRegistry.Unregister(Installed);
             using (var register = Process.Start(Installed.ExePath, "--register")) Assert.True(register.WaitForExit(60_000));
@@ -58,7 +51,7 @@ public class InstallRunTests
         {
             SingleInstance.RequestQuit("mup", TimeSpan.FromSeconds(20));
         }
-        Assert.True(await UntilAsync(() => Running() == 0));
+        Assert.True(await Until.TrueAsync(() => Running() == 0, 60));
     }
 
     [Fact]
@@ -88,6 +81,6 @@ public class InstallRunTests
         Assert.False(File.Exists(DesktopShortcut));
         Assert.Null(AppRegistry.Read(Installed));
         Assert.Null(StartupEntry.Read("mup"));
-        Assert.True(await UntilAsync(() => !Directory.Exists(Installed.Folder) && !Directory.Exists(MupIdentity.Current.RoamingFolder), 60));
+        Assert.True(await Until.TrueAsync(() => !Directory.Exists(Installed.Folder) && !Directory.Exists(MupIdentity.Current.RoamingFolder), 60));
     }
 }
