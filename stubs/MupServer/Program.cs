@@ -34,7 +34,8 @@ app.MapPost("/mup/api/check", async (HttpRequest request) =>
     Directory.CreateDirectory(reports);
     using var body = await JsonDocument.ParseAsync(request.Body);
     string path = Path.Combine(reports, $"{DateTime.Now:yyyyMMdd-HHmmss-fff}.json");
-    await File.WriteAllTextAsync(path, JsonSerializer.Serialize(body.RootElement, new JsonSerializerOptions { WriteIndented = true }));
+    await File.WriteAllTextAsync(path, JsonSerializer.Serialize(body.RootElement,
+        new JsonSerializerOptions { WriteIndented = true, Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping }));
     Console.WriteLine($"check report kept: {path}");
     return Results.Json(new { ok = true });
 });
