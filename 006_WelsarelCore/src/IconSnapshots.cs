@@ -43,6 +43,8 @@ public static class IconSnapshots
         DateTimeOffset now, int keep = 10)
     {
         if (icons.Count == 0) return null;
+        // Names are matched ignoring case; of two that differ only in case, the first is kept.
+        icons = new Dictionary<string, Pt>(icons.DistinctBy(i => i.Key, StringComparer.OrdinalIgnoreCase), StringComparer.OrdinalIgnoreCase);
         var latest = List(folder).FirstOrDefault();
         // Only the newest snapshot is compared, so returning to an older arrangement still makes a
         // new file.
@@ -107,7 +109,7 @@ public static class IconSnapshots
                 Path.GetFileNameWithoutExtension(path),
                 form.At, form.Reason ?? "",
                 form.Displays.Where(d => d is not null && d.Length == 4).Select(d => new Box(d[0], d[1], d[2], d[3])).ToList(),
-                form.Icons.Where(i => i.Value is { Length: 2 }).ToDictionary(i => i.Key, i => new Pt(i.Value[0], i.Value[1]), StringComparer.OrdinalIgnoreCase));
+                form.Icons.Where(i => i.Value is { Length: 2 }).DistinctBy(i => i.Key, StringComparer.OrdinalIgnoreCase).ToDictionary(i => i.Key, i => new Pt(i.Value[0], i.Value[1]), StringComparer.OrdinalIgnoreCase));
         }
         catch (Exception ex) when (ex is JsonException or IOException or UnauthorizedAccessException or NotSupportedException) { return null; }
     }

@@ -26,7 +26,7 @@ public static class JsonSettings
             var value = JsonSerializer.Deserialize<T>(TextFile.ReadUtf8OrCp949(path), Options);
             return (value ?? new T(), false);
         }
-        catch (Exception ex) when (ex is JsonException or NotSupportedException or IOException)
+        catch (Exception ex) when (ex is JsonException or NotSupportedException or IOException or UnauthorizedAccessException)
         {
             // Repaired tells the caller the file existed but was replaced by defaults in memory;
             // the file itself is not touched here.

@@ -85,6 +85,12 @@ public class CoreTests
         Assert.Equal(saved!.Id, IconSnapshots.LatestFor(dir.Path, [Right, Left])!.Id);
         Assert.Equal(other!.Id, IconSnapshots.LatestFor(dir.Path, [Left])!.Id);
         Assert.Equal(new Pt(10, 20), IconSnapshots.Load(dir.Path, saved.Id)!.Icons[@"c:\D\A.TXT"]);
+
+        // Two names that differ only in case are one icon, and the folder stays readable.
+        var twice = new Dictionary<string, Pt> { [@"C:\d\b.txt"] = new(1, 1), [@"C:\d\B.TXT"] = new(2, 2) };
+        Assert.Equal(new Pt(1, 1), IconSnapshots.Save(dir.Path, "manual", [Left], twice, T0.AddMinutes(3))!.Icons[@"c:\d\b.txt"]);
+        Assert.Null(IconSnapshots.Save(dir.Path, "auto", [Left], twice, T0.AddMinutes(4)));
+        Assert.Equal(3, IconSnapshots.List(dir.Path).Count);
     }
 
     [Fact]
