@@ -243,7 +243,7 @@ public sealed class MainForm : WebWindow, IMupActions
                 if (FileLocks.InUse(file.FullPath)) watch.Add(file.FullPath);
                 else ready.Add(file);
             }
-            moved |= await MoveAutoAsync(rules, place, ready);
+            moved |= await MoveAutoAsync(rules, place, ready, file => watch.Add(file.FullPath));
         }
         return moved;
     }
@@ -273,31 +273,33 @@ public sealed class MainForm : WebWindow, IMupActions
                 // A file written less than AutoTidy.Quiet ago, or locked, is not moved yet; the
                 // start point is pulled to one tick before it was created, so the next window
                 // includes it again.
-                if (now.UtcDateTime - file.LastWriteUtc < AutoTidy.Quiet || FileLocks.InUse(file.FullPath))
-                {
-                    // 아직 쓰는 중인 파일은 다음 차례에 다시 보도록 시작점을 그 앞으로 당긴다.
-                    DateTimeOffset before = new DateTimeOffset(file.CreationUtc, TimeSpan.Zero).AddTicks(-1);
-                    if (before < next) next = before;
-                }
+                if (now.UtcDateTime - file.LastWriteUtc < AutoTidy.Quiet || FileLocks.InUse(file.FullPath)) Retry(file);
                 else ready.Add(file);
             }
-            moved |= await MoveAutoAsync(rules, place, ready);
+            moved |= await MoveAutoAsync(rules, place, ready, Retry);
         }
         // AutoFrom is saved only after every place has been processed, so a crash midway repeats
         // the window instead of losing files.
         _settings.AutoFrom = next;
         _settings.Save();
         return moved;
+
+        // 아직 쓰는 중이거나 옮기지 못한 파일은 다음 차례에 다시 보도록 시작점을 그 앞으로 당긴다.
+        void Retry(ScannedFile file)
+        {
+            DateTimeOffset before = new DateTimeOffset(file.CreationUtc, TimeSpan.Zero).AddTicks(-1);
+            if (before < next) next = before;
+        }
     }
 
-    async Task<bool> MoveAutoAsync(RuleSet rules, string folder, List<ScannedFile> ready)
+    async Task<bool> MoveAutoAsync(RuleSet rules, string folder, List<ScannedFile> ready, Action<ScannedFile> retry)
     {
         if (ready.Count == 0) return false;
         Plan plan;
         // Planning reads the folder again, and it can vanish or become unreadable between the scan
-        // and now; that only skips this folder.
+        // and now; that only skips this folder, and its files are handed to retry.
         try { plan = AutoTidy.Plan(rules, folder, ready, Excluding(), DateSubPath()).Plan; }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return false; }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { ready.ForEach(retry); return false; }
         if (plan.Moves.Count == 0) return false;
         JsonObject meta = Tidy.Meta(_rules.ToString(), folder, null);
         // Marking the journal header as automatic lets the history view tell these runs from
@@ -308,17 +310,17 @@ public sealed class MainForm : WebWindow, IMupActions
         // touching the same files.
         _autoTask = run;
         RunResult? result = await run;
-        // A null result means the run threw; nothing is added to the seen-set, so these files are
-        // tried again on a later tick.
-        if (result is null) return false;
         bool moved = false;
-        foreach (MoveOutcome outcome in result.Outcomes.Where(o => o.Code is MoveCode.Moved or MoveCode.MovedRenamed))
+        // A null result means the run threw; nothing is added to the seen-set.
+        foreach (MoveOutcome outcome in result?.Outcomes.Where(o => o.Code is MoveCode.Moved or MoveCode.MovedRenamed) ?? [])
         {
             // Only moved files are remembered; skipped ones stay eligible, because they may be
             // movable later.
             _autoSeen!.Add(AutoTidy.Key(outcome.File));
             moved = true;
         }
+        // What was planned and not moved is handed to retry, so it is tried again on a later tick.
+        foreach (PlannedMove move in plan.Moves.Where(m => !_autoSeen!.Contains(AutoTidy.Key(m.File)))) retry(move.File);
         return moved;
     }
 
@@ -1529,7 +1531,10 @@ public sealed class MainForm : WebWindow, IMupActions
         if (!CanSort) return;
         base.Post(new { type = "show", page = "main" });
         string source = SourceFolder;
-        MupPlan plan = MupPlanner.Create(_rules.Read(), SourceTarget.InPlace(source), Environment.ProcessPath, Excluding(), DateSubPath());
+        MupPlan plan;
+        // An unreadable or vanished folder ends here; the main view then shows why.
+        try { plan = MupPlanner.Create(_rules.Read(), SourceTarget.InPlace(source), Environment.ProcessPath, Excluding(), DateSubPath()); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { _phase = Phase.Ready; ShowMain(); return; }
         if (skip is { Count: > 0 })
             plan = plan with { Plan = plan.Plan with { Moves = plan.Plan.Moves.Where(mv => !skip.Contains(mv.File.FullPath)).ToList() } };
         IReadOnlyDictionary<string, Pt>? icons = null;

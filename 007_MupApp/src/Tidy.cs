@@ -18,11 +18,11 @@ internal static class Tidy
 
     private static readonly TimeSpan WaitForView = TimeSpan.FromSeconds(10);
 
-    // each moved icon flies in from the spot its target held before
+    // before the files move, each icon flies most of the way into the folder it is moving to
     public static async Task FlyInAsync(IReadOnlyDictionary<string, Pt> before, IEnumerable<(string From, string To)> moves)
     {
-        // Only moves whose source and target both had a position before are kept; each moving icon
-        // starts from its target's old spot, e.g. a rename a→b flies b in from where a stood.
+        // Only moves whose file and target folder both stand on the desktop are kept; each file's
+        // icon heads for its folder's spot, e.g. a.pdf → Documents flies a.pdf toward Documents.
         var at = moves.Where(m => before.ContainsKey(m.From) && before.ContainsKey(m.To))
                       .ToDictionary(m => m.From, m => before[m.To], StringComparer.OrdinalIgnoreCase);
         // With nothing to animate the desktop view is never opened.

@@ -46,6 +46,16 @@ public class AutoTidyTests
                 Assert.True(await Until.TrueAsync(() => !File.Exists(busy), 90));
                 Assert.True(File.Exists(kept));
 
+                // A run that can't write its journal moves nothing; its file comes up again.
+                string journals = Path.Combine(MupIdentity.Current.JournalFolder, "auto");
+                Directory.Move(journals, journals + ".kept");
+                File.WriteAllText(journals, "");
+                string late = Put("late.pdf");
+                await Task.Delay(45_000);
+                File.Delete(journals);
+                Directory.Move(journals + ".kept", journals);
+                Assert.True(await Until.TrueAsync(() => !File.Exists(late), 90));
+
                 // Put back by hand, it stays.
                 File.Move(moved, fresh);
             }
@@ -71,8 +81,18 @@ public class AutoTidyTests
         try
         {
             string early = Put("early.pdf", on.AddHours(-1).LocalDateTime), arrived = Put("arrived.pdf", due.AddHours(-1).LocalDateTime);
-            await using var window = await Window.OpenAsync(s => { s.AutoPlaces = [Downloads]; s.AutoTiming = AutoTiming.FivePm; s.AutoFrom = on; });
+            // The first runs can't write their journal, so they move nothing and keep the window open.
+            string journals = Path.Combine(MupIdentity.Current.JournalFolder, "auto");
+            await using var window = await Window.OpenAsync(s =>
+            {
+                s.AutoPlaces = [Downloads]; s.AutoTiming = AutoTiming.FivePm; s.AutoFrom = on;
+                Directory.CreateDirectory(MupIdentity.Current.JournalFolder);
+                File.WriteAllText(journals, "");
+            });
             await window.ReadyAsync();
+            Assert.True(await Until.TrueAsync(() => MupSettings.Load().v.AutoFrom != on, 30));
+            Assert.True(MupSettings.Load().v.AutoFrom < due && File.Exists(arrived));
+            File.Delete(journals);
             var history = await window.NextAsync("history");
             Assert.True(File.Exists(Path.Combine(Downloads, "Documents", "arrived.pdf")));
             Assert.True(File.Exists(early));
