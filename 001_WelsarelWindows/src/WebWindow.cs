@@ -341,7 +341,7 @@ public class WebWindow : Form
     {
         JsonElement msg;
         // Clone detaches the element from the JsonDocument. Input that fails to parse is ignored.
-        try { msg = JsonDocument.Parse(json).RootElement.Clone(); }
+        try { using JsonDocument doc = JsonDocument.Parse(json); msg = doc.RootElement.Clone(); }
         catch (JsonException) { return; }
         if (msg.ValueKind != JsonValueKind.Object
             || !msg.TryGetProperty("cmd", out var cmd)) return;
