@@ -69,7 +69,7 @@ public static class IconSnapshots
         Prune(folder, keep);
         return new IconSnapshot(id, now, reason,
             displays.ToList(),
-            new Dictionary<string, Pt>(icons, StringComparer.OrdinalIgnoreCase));
+            icons);
     }
 
     public static void Prune(string folder, int keep)
