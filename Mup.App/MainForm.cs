@@ -1840,9 +1840,9 @@ public sealed class MainForm : WebWindow, IMupActions
                 // 설치되지 않은 판은 새 버전이 있는지 알리기만 한다.
                 (string? found, string? error) = await Task.Run(async () =>
                 {
-                    var u = _updater.Value;
-                    var c = await u.CheckAsync();
-                    return (c?.Manifest.Version, u.LastError);
+                    var updater = _updater.Value;
+                    var check = await updater.CheckAsync();
+                    return (check?.Manifest.Version, updater.LastError);
                 });
                 // The form may be disposed while the check runs off the UI thread, so nothing is
                 // posted after that.
@@ -1852,19 +1852,19 @@ public sealed class MainForm : WebWindow, IMupActions
 
             (ReadyUpdate? ready, bool reached) = await Task.Run(async () =>
             {
-                var u = _updater.Value;
+                var updater = _updater.Value;
                 // Ask for the staged update before checking, so that a staged copy is never
                 // replaced by an older or equal one found on the server.
-                var have = u.Ready();                       // 먼저 있는 것을 묻는다
-                var c = await u.CheckAsync();
+                var have = updater.Ready();                 // 먼저 있는 것을 묻는다
+                var check = await updater.CheckAsync();
                 // 서버에 닿았는지(새것이 있거나 같은 버전)는 따로 돌려준다.
-                bool ok = c is not null || u.LastError == "same";
+                bool ok = check is not null || updater.LastError == "same";
                 // Download only when the server has a strictly newer build than the one already
                 // staged; otherwise keep the staged one, so a failed download still leaves the
                 // earlier update usable.
-                if (c is { } found && (have is null || found.Manifest.Parsed > have.Manifest.Parsed))
+                if (check is { } found && (have is null || found.Manifest.Parsed > have.Manifest.Parsed))
                 {
-                    var next = await u.DownloadAsync(found.Manifest, found.Envelope);
+                    var next = await updater.DownloadAsync(found.Manifest, found.Envelope);
                     return (next ?? have, ok);
                 }
                 return (have, ok);

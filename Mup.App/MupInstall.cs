@@ -140,13 +140,13 @@ internal static class MupInstall
 
 		// The running tray instance is asked to quit first so its files can be removed.
 		SingleInstance.RequestQuit(InstanceName, TimeSpan.FromSeconds(10));
-		var folder = Options;
-		try { Installer.RemoveShortcuts(folder); }
+		var options = Options;
+		try { Installer.RemoveShortcuts(options); }
 		catch (Exception error) when (error is IOException or UnauthorizedAccessException or System.Runtime.InteropServices.COMException) { }
 		Unregister();
 		// Rules live under the roaming and local folders; they are deleted only when the user
 		// picked "all", otherwise only the program folder goes.
-		Installer.RemoveAfterExit(folder, pressed == all ? [MupIdentity.Current.RoamingFolder, MupIdentity.Current.LocalFolder] : []);
+		Installer.RemoveAfterExit(options, pressed == all ? [MupIdentity.Current.RoamingFolder, MupIdentity.Current.LocalFolder] : []);
 	}
 
 	private static Icon? AppIcon()

@@ -30,7 +30,7 @@ internal static class Program
 		}
 
 		// Language is applied before any dialog so uninstall and warnings are shown translated.
-		var (settings, created) = MupSettings.Load();
+		var (settings, repaired) = MupSettings.Load();
 		MupUi.Use(settings.Language);
 
 		if (args.Contains("--uninstall"))
@@ -84,6 +84,6 @@ internal static class Program
 			SingleInstance.RequestQuit(MupInstall.OtherInstanceName, TimeSpan.FromSeconds(5));
 		}
 
-		Application.Run(new MainForm(settings, created, open, instance, args.Contains("--updated"), args.Contains(MupInstall.TrayArgument)));
+		Application.Run(new MainForm(settings, repaired, open, instance, args.Contains("--updated"), args.Contains(MupInstall.TrayArgument)));
 	}
 }

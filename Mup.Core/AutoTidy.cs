@@ -64,10 +64,10 @@ public static class AutoTidy
         var mup = MupPlanner.CreateFrom(rules, SourceTarget.InPlace(folder), files, exclude, subPath);
         // Only folder names that some move actually targets are kept, so an automatic run creates
         // no empty folders.
-        var disabled = mup.Plan.Moves.Select(m => m.FolderName).ToHashSet(FileNames.Comparer);
+        var used = mup.Plan.Moves.Select(m => m.FolderName).ToHashSet(FileNames.Comparer);
         return mup with
         {
-            Plan = mup.Plan with { FolderNames = mup.Plan.FolderNames.Where(disabled.Contains).ToList() }
+            Plan = mup.Plan with { FolderNames = mup.Plan.FolderNames.Where(used.Contains).ToList() }
         };
     }
 

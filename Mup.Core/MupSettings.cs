@@ -67,7 +67,7 @@ public sealed class MupSettings
     /// <summary>
     /// 로밍 settings.json 을 읽는다.
     /// </summary>
-    public static (MupSettings v, bool found) Load() => JsonSettings.Load<MupSettings>(PathOf(MupIdentity.Current));
+    public static (MupSettings Value, bool Repaired) Load() => JsonSettings.Load<MupSettings>(PathOf(MupIdentity.Current));
 
     /// <summary>
     /// Writes to the current user's roaming folder; PathOf with another identity is not used here.

@@ -24,8 +24,8 @@ public sealed record DeviceInfo(string Id, string PcName, string Os)
         // The 64-bit view gives 32-bit and 64-bit processes the same MachineGuid.
         try
         {
-            using RegistryKey? hkcu = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
-            using RegistryKey? key = hkcu.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography");
+            using RegistryKey? hklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+            using RegistryKey? key = hklm.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography");
             if (key?.GetValue("MachineGuid") is string guid && guid.Length > 0)
                 return guid;
         }
@@ -59,8 +59,8 @@ public sealed record DeviceInfo(string Id, string PcName, string Os)
     {
         try
         {
-            using RegistryKey? hkcu = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
-            using RegistryKey? key = hkcu.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion");
+            using RegistryKey? hklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+            using RegistryKey? key = hklm.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion");
             int build = int.TryParse(key?.GetValue("CurrentBuildNumber") as string, out int parsed)
                 ? parsed
                 : Environment.OSVersion.Version.Build;

@@ -242,7 +242,7 @@ public sealed class DesktopIcons : IDisposable
     /// The result of LVM_SETITEMPOSITION, the listview's hwnd and the icon's index, so a no-op shows why:
     /// index is -1 for an icon no longer there, hwnd is 0 if the desktop list can't be located at all.
     /// </returns>
-    public (nint List, nint Hwnd, int Index) MoveInListView(string path, Pt p)
+    public (nint Result, nint Hwnd, int Index) MoveInListView(string path, Pt p)
     {
         int index = -1;
         ForEach((pth, _, i) =>

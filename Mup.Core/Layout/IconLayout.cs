@@ -15,11 +15,11 @@ public static class IconLayout
 		if (input.Displays.Count == 0) throw new ArgumentException("모니터가 없다", nameof(input));
 		int cw = Math.Max(1, input.Spacing.X), ch = Math.Max(1, input.Spacing.Y);
 		var primary = input.Displays.FirstOrDefault(d => d.Primary) ?? input.Displays[0];
-		var m = input.Monitor is { } w
+		var monitor = input.Monitor is { } w
 			? input.Displays.FirstOrDefault(d => d.Bounds == w) ?? primary
 			: primary;
-		var home = ((input.FolderArea is { } fa) ? fa : DefaultArea(m.WorkArea, ch));
-		var e = DisplayOf(input.Displays, new Pt(home.X + home.Width / 2, home.Y + home.Height / 2))
+		var home = ((input.FolderArea is { } fa) ? fa : DefaultArea(monitor.WorkArea, ch));
+		var folderDisplay = DisplayOf(input.Displays, new Pt(home.X + home.Width / 2, home.Y + home.Height / 2))
 					?? primary;
 
 		var targets = new Dictionary<string, Pt>(StringComparer.OrdinalIgnoreCase);
@@ -40,15 +40,15 @@ public static class IconLayout
 		var folders = input.RuleFolders.Where(present.Contains).ToList();
 		var notPresent = input.RuleFolders.Where(f => !present.Contains(f)).ToList();
 
-		var g = Grid.Of(e, input.Offset, cw, ch);
+		var grid = Grid.Of(folderDisplay, input.Offset, cw, ch);
 		// Rounds up so the first folder column starts at or right of the area's left edge; clamped
 		// to 0 when the area begins left of the grid origin.
-		int c0 = Math.Max(0, CeilDiv(home.X - g.OriginX, cw));
+		int c0 = Math.Max(0, CeilDiv(home.X - grid.OriginX, cw));
 		// Last column whose full cell fits inside the area: with home.X=0, Right=300, origin 0 and
 		// cw=100, c1=(300-0-100)/100+1=3, so columns 0..2.
-		int c1 = Math.Min(g.Columns, (home.Right - g.OriginX - cw) / cw + 1);
-		int r0 = Math.Max(0, CeilDiv(home.Y - g.OriginY, ch));
-		int r1 = Math.Min(g.Rows, (home.Bottom - g.OriginY - ch) / ch + 1);
+		int c1 = Math.Min(grid.Columns, (home.Right - grid.OriginX - cw) / cw + 1);
+		int r0 = Math.Max(0, CeilDiv(home.Y - grid.OriginY, ch));
+		int r1 = Math.Min(grid.Rows, (home.Bottom - grid.OriginY - ch) / ch + 1);
 		int columns = Math.Max(1, c1 - c0);
 
 		// 구역 맨 위 줄부터 채우고 줄마다 가운데 정렬한다. 모자란 행은 구역 아래로 넘어간다.
@@ -65,17 +65,17 @@ public static class IconLayout
 				}).ToList();
 		// Centred cells ignore pinned icons; if any collides, the layout falls back to a
 		// left-to-right scan that skips taken cells and loses centring.
-		if (folderCells.Any(taken[e].Contains))
+		if (folderCells.Any(taken[folderDisplay].Contains))
 		{
 			// 구역 맨 위부터 비는 칸을 차례로 찾는다.
 			folderCells.Clear();
-			// The row bound goes past g.Rows so folders can spill below the screen instead of
+			// The row bound goes past grid.Rows so folders can spill below the screen instead of
 			// being dropped; folders.Count extra rows is enough even if every cell in the area's
 			// columns is taken.
-			for (int r = r0; folderCells.Count < folders.Count && r < g.Rows + folders.Count; r++)
+			for (int r = r0; folderCells.Count < folders.Count && r < grid.Rows + folders.Count; r++)
 				for (int c = c0; c < c0 + columns && folderCells.Count < folders.Count; c++)
 				{
-					if (taken[e].Contains((c, r))) continue;
+					if (taken[folderDisplay].Contains((c, r))) continue;
 					folderCells.Add((c, r));
 				}
 
@@ -86,8 +86,8 @@ public static class IconLayout
 
 		for (int i = 0; i < folders.Count && i < folderCells.Count; i++)
 		{
-			taken[e].Add(folderCells[i]);
-			targets[folders[i]] = g.Point(folderCells[i]);
+			taken[folderDisplay].Add(folderCells[i]);
+			targets[folders[i]] = grid.Point(folderCells[i]);
 		}
 
 		// Overflow is how many folder rows fall below the visible area, for example 3 rows needed
@@ -104,7 +104,7 @@ public static class IconLayout
 				Place([.. group], [group.Key]);
 			break;
 		case ScreenMode.Selected:
-			Place(icons.Where(i => (DisplayOf(input.Displays, i.Position) ?? primary) == m).ToList(), [m]);
+			Place(icons.Where(i => (DisplayOf(input.Displays, i.Position) ?? primary) == monitor).ToList(), [monitor]);
 			break;
 		default:
 			Place(icons, input.Displays.OrderBy(d => d.Bounds.X).ThenBy(d => d.Bounds.Y).ToList());
@@ -117,12 +117,12 @@ public static class IconLayout
 			var q = new Queue<IconSpot>(icons);
 			foreach (var d in displays)
 			{
-				var x = Grid.Of(d, input.Offset, cw, ch);
+				var displayGrid = Grid.Of(d, input.Offset, cw, ch);
 				// Fills column by column, top to bottom, so sort order reads down each column;
 				// HashSet.Add returning false skips cells already held by pins or folders.
-				for (int c = 0; c < x.Columns && q.Count > 0; c++)
-					for (int r = 0; r < x.Rows && q.Count > 0; r++)
-						if (taken[d].Add((c, r))) targets[q.Dequeue().Path] = x.Point((c, r));
+				for (int c = 0; c < displayGrid.Columns && q.Count > 0; c++)
+					for (int r = 0; r < displayGrid.Rows && q.Count > 0; r++)
+						if (taken[d].Add((c, r))) targets[q.Dequeue().Path] = displayGrid.Point((c, r));
 			}
 			// Icons left when every display is full are reported rather than stacked.
 			notPlaced.AddRange(q.Select(i => i.Path));
@@ -160,18 +160,18 @@ public static class IconLayout
 	public static Box PlaceArea(Box workArea, FolderPlace place, Pt spacing, Pt offset)
 	{
 		int cw = Math.Max(1, spacing.X), ch = Math.Max(1, spacing.Y);
-		// ncol counts cell rows and nrow counts cell columns; both are held to at least 2 so the
-		// two-cell Bottom and Right areas never start above or left of the offset origin.
-		int ncol = Math.Max(2, (workArea.Height - offset.Y) / ch);
-		int nrow = Math.Max(2, (workArea.Width - offset.X) / cw);
+		// Both counts are held to at least 2 so the two-cell Bottom and Right areas never start
+		// above or left of the offset origin.
+		int rows = Math.Max(2, (workArea.Height - offset.Y) / ch);
+		int columns = Math.Max(2, (workArea.Width - offset.X) / cw);
 		int top = workArea.Y + offset.Y, left = workArea.X + offset.X;
 		return place switch
 		{
 			FolderPlace.Top => new Box(workArea.X, top, workArea.Width, 2 * ch),
 			FolderPlace.Middle => DefaultArea(workArea, ch),
 			FolderPlace.Left => new Box(left, workArea.Y, 2 * cw, workArea.Height),
-			FolderPlace.Right => new Box(left + (nrow - 2) * cw, workArea.Y, 2 * cw, workArea.Height),
-			_ => new Box(workArea.X, top + (ncol - 2) * ch, workArea.Width, 2 * ch), // Bottom
+			FolderPlace.Right => new Box(left + (columns - 2) * cw, workArea.Y, 2 * cw, workArea.Height),
+			_ => new Box(workArea.X, top + (rows - 2) * ch, workArea.Width, 2 * ch), // Bottom
 		};
 	}
 
@@ -204,9 +204,9 @@ public static class IconLayout
 	{
 		public static Grid Of(Display d, Pt offset, int cw, int ch)
 		{
-			var wx = d.WorkArea;
-			int ox = wx.X + offset.X, oy = wx.Y + offset.Y;
-			return new(ox, oy, cw, ch, Math.Max(1, (wx.Right - ox) / cw), Math.Max(1, (wx.Bottom - oy) / ch));
+			var area = d.WorkArea;
+			int ox = area.X + offset.X, oy = area.Y + offset.Y;
+			return new(ox, oy, cw, ch, Math.Max(1, (area.Right - ox) / cw), Math.Max(1, (area.Bottom - oy) / ch));
 		}
 
 		public Pt Point((int Col, int Row) cell) => new(OriginX + cell.Col * Cw, OriginY + cell.Row * Ch);

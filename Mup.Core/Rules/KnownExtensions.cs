@@ -56,14 +56,14 @@ public static class KnownExtensions
             return diffs.Count == 1 || (diffs.Count == 2 && diffs[1] == diffs[0] + 1 && a[diffs[0]] == b[diffs[1]] && a[diffs[1]] == b[diffs[0]]);
         }
         var (longer, shorter) = a.Length > b.Length ? (a, b) : (b, a);
-        var i2 = 0;
+        var at = 0;
         var extra = 0;
         var skipped = false;
-        while (i2 < shorter.Length)
+        while (at < shorter.Length)
         {
             // At most one character of the longer string may be skipped; if the mismatch sits at
             // the end, the loop ends and the extra trailing character is the single insertion.
-            if (shorter[i2] == longer[i2 + extra]) { i2++; continue; }
+            if (shorter[at] == longer[at + extra]) { at++; continue; }
             if (skipped) return false;
             skipped = true;
             extra++;

@@ -288,7 +288,7 @@ public class AppTests
 
         await window.SendAsync(new { cmd = "settings.language", value = "ko" });
         Assert.Equal("ko", (await window.NextAsync("init")).GetProperty("lang").GetString());
-        var kept = MupSettings.Load().v;
+        var kept = MupSettings.Load().Value;
         Assert.Equal(("ko", DateFolders.Year, AutoTiming.FivePm), (kept.Language, kept.DateFolders, kept.AutoTiming));
         Assert.Equal([Downloads], kept.AutoPlaces);
     }
@@ -302,7 +302,7 @@ public class AppTests
         await window.NextAsync("settings", s => s.GetProperty("tray").GetBoolean());
         await window.SendAsync(new { cmd = "run", id = "exit" });
         Assert.True(await window.HiddenAsync());
-        Assert.True(MupSettings.Load().v.TrayHintShown);
+        Assert.True(MupSettings.Load().Value.TrayHintShown);
         await window.SendAsync(new { cmd = "run", id = "show" });
         Assert.False(await window.HiddenAsync());
     }

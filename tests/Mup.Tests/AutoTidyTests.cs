@@ -90,13 +90,13 @@ public class AutoTidyTests
                 File.WriteAllText(journals, "");
             });
             await window.ReadyAsync();
-            Assert.True(await Until.TrueAsync(() => MupSettings.Load().v.AutoFrom != on, 30));
-            Assert.True(MupSettings.Load().v.AutoFrom < due && File.Exists(arrived));
+            Assert.True(await Until.TrueAsync(() => MupSettings.Load().Value.AutoFrom != on, 30));
+            Assert.True(MupSettings.Load().Value.AutoFrom < due && File.Exists(arrived));
             File.Delete(journals);
             var history = await window.NextAsync("history");
             Assert.True(File.Exists(Path.Combine(Downloads, "Documents", "arrived.pdf")));
             Assert.True(File.Exists(early));
-            Assert.Equal(due, MupSettings.Load().v.AutoFrom);
+            Assert.Equal(due, MupSettings.Load().Value.AutoFrom);
 
             var run = history.GetProperty("runs").EnumerateArray().Single();
             Assert.True(run.GetProperty("auto").GetBoolean());
