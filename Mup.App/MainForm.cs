@@ -453,7 +453,7 @@ public sealed class MainForm : WebWindow, IMupActions
                 ShowMain();
                 // Only these known pages can be opened from the start argument.
                 if (_openAtStart is "settings" or "places" or "monitors" or "history") _ = _commands.RunAsync(_openAtStart);
-                if (_updated) Handshake.Signal("mup");
+                if (_updated) Handshake.Signal(MupInstall.InstanceName);
                 _ = HelloAsync();
                 if (_update is not null) PostUpdate();
                 StartUpdates();
@@ -903,7 +903,7 @@ public sealed class MainForm : WebWindow, IMupActions
     {
         // A null snapshot means the desktop icons could not be read; this returns null, which
         // callers report as unreadable.
-        icons ??= Tidy.Snapshot().Item1;
+        icons ??= Tidy.Snapshot().Icons;
         if (icons is null) return null;
         // Pruning runs first, so a failure there still lets the new layout be saved.
         try { IconSnapshots.Prune(LayoutFolder, LayoutsKept); }
@@ -1293,7 +1293,7 @@ public sealed class MainForm : WebWindow, IMupActions
         var (icons, area) = preview;
         return new
         {
-            icons = icons.Select(i => new { x = i.Item1.X, y = i.Item1.Y, folder = i.Item2 }),
+            icons = icons.Select(i => new { x = i.Position.X, y = i.Position.Y, folder = i.Moving }),
             area = new { x = area.X, y = area.Y, width = area.Width, height = area.Height },
         };
     }
@@ -1938,7 +1938,7 @@ public sealed class MainForm : WebWindow, IMupActions
         // rolled back below.
         _handedOver = true;
 
-        var started = Handshake.Create("mup");
+        var started = Handshake.Create(MupInstall.InstanceName);
         try
         {
             // The single-instance claim is released before the new process starts, so that the new
@@ -1973,7 +1973,7 @@ public sealed class MainForm : WebWindow, IMupActions
             catch (IOException) { } catch (UnauthorizedAccessException) { }
             // The instance claim and listener are restored before the window shows again, so a
             // second launch still finds this process.
-            _instance = SingleInstance.Claim("mup");
+            _instance = SingleInstance.Claim(MupInstall.InstanceName);
             Listen();
             _handedOver = false;
             Show(); Activate();

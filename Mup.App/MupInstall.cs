@@ -72,7 +72,7 @@ internal static class MupInstall
 		catch (Exception error) when (error is IOException or UnauthorizedAccessException or System.Runtime.InteropServices.COMException) { }
 	}
 
-	private static AppEntry Entry => new(MupInstall.InstanceName, MupUi.Maker, MupServer.Version, "https://examplesoft.example/mup/");
+	private static AppEntry Entry => new(MupInstall.InstanceName, MupUi.Maker, MupServer.Version, MupUi.SiteUrl);
 
 	/// <summary>앱 ▸ 프로그램 추가/제거.</summary>
 	public static void Register()

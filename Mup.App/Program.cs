@@ -33,7 +33,7 @@ internal static class Program
 		var (settings, repaired) = MupSettings.Load();
 		MupUi.Use(settings.Language);
 
-		if (args.Contains("--uninstall"))
+		if (args.Contains(AppRegistry.UninstallArgument))
 		{
 			MupInstall.UninstallFromWindows();
 			return;

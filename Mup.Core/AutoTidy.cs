@@ -48,11 +48,9 @@ public static class AutoTidy
         // Creation times are compared in UTC so offsets on from and until do not shift the window.
         var fromUtc = from.UtcDateTime;
         var untilUtc = until.UtcDateTime;
-        var result = new List<ScannedFile>();
         // The lower bound is exclusive and the upper inclusive, so back-to-back windows never
         // count a file twice.
-        result.AddRange(files.Where(f => f.CreationUtc > fromUtc && f.CreationUtc <= untilUtc));
-        return result;
+        return files.Where(f => f.CreationUtc > fromUtc && f.CreationUtc <= untilUtc).ToList();
     }
 
     /// <summary>

@@ -22,7 +22,7 @@ public sealed class MupSettings
     /// The default check interval equals this value.
     /// </summary>
     public const int UpdateCheckMinutesDev = 10;
-    public int UpdateCheckMinutes { get; set; } = 10;
+    public int UpdateCheckMinutes { get; set; } = UpdateCheckMinutesDev;
 
     // 창 자리
     public int[]? Monitor { get; set; }

@@ -19,8 +19,7 @@ public static class FileLocks
             OpenReparsePoint, IntPtr.Zero);
         if (!h.IsInvalid) return false;
         // ERROR_SHARING_VIOLATION | ERROR_LOCK_VIOLATION: somebody holds it privately.
-        int e = Marshal.GetLastPInvokeError();
         // Any other failure, such as a missing file, reports false.
-        return e is 32 or 33;
+        return Marshal.GetLastPInvokeError() is 32 or 33;
     }
 }

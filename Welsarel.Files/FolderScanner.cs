@@ -63,9 +63,7 @@ public static class FolderScanner
             }
             catch (IOException) { } // gone or unreadable between the check and the read
             catch (UnauthorizedAccessException) { }
-        var sorted = new List<ScannedFile>();
-        sorted.AddRange(made.OrderBy(f => f.Name, FileNames.Comparer));
-        return new ReadOnly<ScannedFile>(sorted);
+        return new ReadOnly<ScannedFile>(made.OrderBy(f => f.Name, FileNames.Comparer).ToList());
     }
 
     internal static bool IsLink(FileSystemInfo info)

@@ -63,10 +63,8 @@ public sealed class FolderWatch : IDisposable
             foreach (string p in take) _pending.Remove(p);
         }
         // Only the files that are still there, in name order.
-        var made = new List<string>();
         // Paths that vanished since their last event are dropped here and do not come back.
-        made.AddRange(take.Where(File.Exists).Order(StringComparer.OrdinalIgnoreCase));
-        return new ReadOnly<string>(made);
+        return new ReadOnly<string>(take.Where(File.Exists).Order(StringComparer.OrdinalIgnoreCase).ToList());
     }
 
     public void Dispose() => _watcher.Dispose();

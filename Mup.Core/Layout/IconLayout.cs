@@ -18,7 +18,7 @@ public static class IconLayout
 		var monitor = input.Monitor is { } w
 			? input.Displays.FirstOrDefault(d => d.Bounds == w) ?? primary
 			: primary;
-		var home = ((input.FolderArea is { } fa) ? fa : DefaultArea(monitor.WorkArea, ch));
+		var home = input.FolderArea ?? DefaultArea(monitor.WorkArea, ch);
 		var folderDisplay = DisplayOf(input.Displays, new Pt(home.X + home.Width / 2, home.Y + home.Height / 2))
 					?? primary;
 

@@ -104,7 +104,7 @@ public static class RuleParser
 		item = FileNames.Nfc(item).Trim();
 		var dot = item.LastIndexOf('.');
 		if (dot < 0)
-			return item is { } plain && !Wildcard.HasWildcard(plain) && !BadText(plain) ? plain.ToLowerInvariant() : item;
+			return !Wildcard.HasWildcard(item) && !BadText(item) ? item.ToLowerInvariant() : item;
 		var name = item[..dot];
 		var ext = item[(dot + 1)..].TrimEnd('*');
 		// "*.PDF**" and ".pdf" both become "pdf", while "report*.pdf" has a name before the dot
