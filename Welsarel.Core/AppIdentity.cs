@@ -1,10 +1,10 @@
 namespace Welsarel.Core;
 
 /// <summary>
-/// 운영체제가 보는 이름과 데이터 경로. 운영체제 의존이라 윈도 epic 에 속하지만 자료 모델이라 여기 둔다.
+/// 운영체제가 보는 이름과 데이터 경로.
 ///
 /// 경로는 사용자마다 다르므로 여기서는 '어느 이름과 폴더를 쓸지' 를 정할 뿐 실제 폴더를 만들지 않는다.
-/// 만들기와 써 넣기는 다음 조각이 맡아 순서를 정할 수 있다.
+/// 만들기와 써 넣기는 부르는 쪽이 맡아 순서를 정할 수 있다.
 /// </summary>
 public sealed record AppIdentity(string Name, string RoamingFolder, string LocalFolder)
 {

@@ -3,7 +3,7 @@ using System.Text;
 namespace Welsarel.Core;
 
 /// <summary>
-/// 설정 파일을 원자적으로 쓴다 — <see cref="WelsarelSettings.Save"/> 의 연쇄 폭발 고리를 닫는 마개.
+/// 설정 파일을 원자적으로 쓴다 — <see cref="JsonSettings.Save"/> 의 연쇄 폭발 고리를 닫는 마개.
 ///
 /// <b>왜 필요한가</b>: 기존 저장은 목적지에 곧바로 <c>File.WriteAllText</c> 했다. 그 사이 전원이 나가면 파일이
 /// 잘려 로드가 예외를 던지고, <c>LoadOrCreate</c> 의 <c>catch { return Defaults; }</c> 가 그 결손 파일을

@@ -1,6 +1,6 @@
 namespace Welsarel.Files;
 
-/// <summary>フォルダ名ボックスの Create が、いま示している案を作る前にする検査(計画 §6.6)。</summary>
+/// <summary>フォルダ名ボックスの Create が、いま示している案を作る前にする検査。</summary>
 public static class TargetFolders
 {
     public static FolderCheck Check(string targetRoot, string folderName)

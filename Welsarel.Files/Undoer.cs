@@ -26,7 +26,7 @@ public sealed record UndoResult(
 }
 
 /// <summary>
-/// 直前の一括を戻す (計画 §5.6)。動かし先から元の場所へ戻し、わけたフォルダは、空なら消す。
+/// 直前の一括を戻す。動かし先から元の場所へ戻し、わけたフォルダは、空なら消す。
 /// </summary>
 public static class Undoer
 {
@@ -159,7 +159,7 @@ public static class Undoer
         }
     }
 
-    /// <summary>空なら消し、消すものが無ければそれも本物の記録。それ以上は手を出さない (計画 §5.6)。</summary>
+    /// <summary>空なら消し、消すものが無ければそれも本物の記録。それ以上は手を出さない。</summary>
     private static FolderUndoCode DeleteIfEmpty(string folder)
     {
         // Non-recursive delete fails on a folder with contents, so only empty folders are removed.
@@ -169,7 +169,7 @@ public static class Undoer
         catch (UnauthorizedAccessException) { return FolderUndoCode.Kept; }
     }
 
-    /// <summary>サイズと更新日時 (UTC 100 ns) が同じなら同じファイルとみなす (計画 §5.6)。</summary>
+    /// <summary>サイズと更新日時 (UTC 100 ns) が同じなら同じファイルとみなす。</summary>
     private static bool Same(string path, long size, long mtime)
     {
         var f = new FileInfo(path);

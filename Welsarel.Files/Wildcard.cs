@@ -1,6 +1,6 @@
 namespace Welsarel.Files;
 
-/// <summary>パターン検索 (計画 §6.9)。* と ? だけ。ほかの記法には意味を持たせない。大文字小文字は区別しない。</summary>
+/// <summary>パターン検索。* と ? だけ。ほかの記法には意味を持たせない。大文字小文字は区別しない。</summary>
 public sealed class Wildcard
 {
     private readonly string _key;

@@ -15,8 +15,8 @@ public static class RuleParser
 	/// The file, as its text stands.
 	public static RuleSet Parse(string text)
 	{
-		/// A byte order mark is what a writer says the file is written in: under
-		/// it, the first name would read as though that name began with one.
+		// A byte order mark is what a writer says the file is written in: under
+		// it, the first name would read as though that name began with one.
 		if (text.StartsWith('\uFEFF'))
 			text = text[1..];
 		// "\r\n" is listed first so a Windows line ending counts as one break, not two, and
@@ -138,15 +138,15 @@ public static class RuleParser
 			ext = ext.TrimEnd('*');
 		if (ext.Length == 0)
 		{
-			/// `file.` and `file.*` say the same thing the name alone says.
+			// `file.` and `file.*` say the same thing the name alone says.
 			warnings.Add(new(n, trailing ? RuleWarningCode.TrailingStar : RuleWarningCode.EmptyItem, Item: item));
 			return;
 		}
 
 		if (Wildcard.HasWildcard(ext))
 		{
-			/// A wildcard inside the extension cannot be written as an
-			/// extension, so the item is left out.
+			// A wildcard inside the extension cannot be written as an
+			// extension, so the item is left out.
 			warnings.Add(new(n, RuleWarningCode.WildcardExtension, Item: item));
 			return;
 		}
@@ -170,7 +170,7 @@ public static class RuleParser
 		}
 
 		if (trailing)
-			/// The stars after the extension are dropped from the pattern.
+			// The stars after the extension are dropped from the pattern.
 			warnings.Add(new(n, RuleWarningCode.TrailingStar, Item: item));
 
 		CheckExtension(n, ext, item, warnings);
@@ -195,8 +195,8 @@ public static class RuleParser
 		// later line also names.
 		if (owner.TryGetValue(ext, out var first))
 		{
-			/// The same folder, two spellings: one folder. A different folder is
-			/// only warned of, and the first line's folder keeps the extension.
+			// The same folder, two spellings: one folder. A different folder is
+			// only warned of, and the first line's folder keeps the extension.
 			if (!FileNames.Comparer.Equals(first, folder))
 				warnings.Add(new(n, RuleWarningCode.Duplicate, Item: item, Other: first));
 
@@ -212,13 +212,13 @@ public static class RuleParser
 
 	private static void CheckExtension(int n, string ext, string item, List<RuleWarning> warnings)
 	{
-		/// An extension that looks like a misspelling of a known one is taken
-		/// as written, and the warning names what it may have meant.
+		// An extension that looks like a misspelling of a known one is taken
+		// as written, and the warning names what it may have meant.
 		var candidates = KnownExtensions.Candidates(ext);
 		if (candidates.Count > 0)
 			warnings.Add(new(n, RuleWarningCode.Typo, Item: item, Candidates: candidates));
 
-		/// Shortcuts and programs are taken as well, but warned of.
+		// Shortcuts and programs are taken as well, but warned of.
 		if (Caution.Contains(ext))
 			warnings.Add(new(n, RuleWarningCode.CautionExtension, Item: item));
 	}
