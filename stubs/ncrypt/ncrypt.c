@@ -1,5 +1,5 @@
 /*
- * Stand-in for the part of Windows' ncrypt.dll (CNG key storage) that Wine 8 lacks: ECDSA P-256 keys,
+ * Stand-in for the part of Windows' ncrypt.dll (CNG key storage) that Wine lacks: ECDSA P-256 keys,
  * which .NET's ECDsa uses and Wine's own ncrypt refuses. It keeps keys in memory only and hands the
  * cryptography itself to Wine's bcrypt.dll, which has ECDSA P-256. Installed as a native DLL into the
  * Wine prefix by stubs/wine-prefix; a Windows machine has the real one.

@@ -20,7 +20,7 @@ public class IconTests
         }
     }
 
-    const string NoView = "no desktop view that shows icons (stubs/desktopview is built on x86-64 machines with mingw-w64)";
+    const string NoView = "no desktop view that shows icons (stubs/wine-prefix builds stubs/desktopview where it finds a compiler for Windows)";
 
     static string Desktop => Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
 

@@ -17,10 +17,10 @@ public class UpdateTests
 
     static ECDsa Key => Made.Value!;
 
-    /// <summary>Wine 8's CNG has no ECDSA; the tests that sign or verify need it.</summary>
+    /// <summary>Wine's CNG has no ECDSA; the tests that sign or verify need it.</summary>
     public static bool HasEcdsa => Made.Value is not null;
 
-    const string NoEcdsa = "this platform's CNG has no ECDSA P-256 (Wine 8 without the ncrypt stand-in), so nothing can be signed or verified";
+    const string NoEcdsa = "this platform's CNG has no ECDSA P-256 (Wine without the ncrypt stand-in), so nothing can be signed or verified";
 
     static string PublicPem => Key.ExportSubjectPublicKeyInfoPem();
 
