@@ -95,11 +95,15 @@ public sealed class Loopback : IDisposable
             .Select(l => int.Parse(l[15..].Trim())).FirstOrDefault();
         var body = new MemoryStream();
         if (lines.Any(l => l.Equals("Transfer-Encoding: chunked", StringComparison.OrdinalIgnoreCase)))
+        {
             while (Convert.ToInt32(await LineAsync(stream), 16) is var size and > 0)
             {
                 body.Write(await ReadAsync(stream, size));
                 await LineAsync(stream);
             }
+            // The blank line after the last chunk: left unread, closing resets the socket and the answer can be lost.
+            await LineAsync(stream);
+        }
         else body.Write(await ReadAsync(stream, length));
         lock (Requests) Requests.Add((first[0], first[1], Encoding.UTF8.GetString(body.ToArray())));
         var (status, data) = Answer(first[0], first[1], body.ToArray());
